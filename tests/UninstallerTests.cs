@@ -55,7 +55,10 @@ public class UninstallerTests : IDisposable
 
     static void Press(string title, string keys)
     {
-        Process.Start("xdotool", "search --sync --name \"" + title + "\" key --window %1 " + keys).WaitForExit();
+        Process xdotool = Process.Start("xdotool", "search --sync --name \"" + title + "\" key --window %1 " + keys);
+        bool answered = xdotool.WaitForExit(30000);
+        if (!answered) xdotool.Kill();
+        Assert.True(answered);
     }
 
     static void Exited(Process uninstaller)
