@@ -52,7 +52,10 @@ namespace NoctisXUninstaller
                 {
                     // WaitForExit gives each killed process up to 2.5 seconds to release its files
                     // before deletion starts; processes that already exited or are denied are
-                    // ignored.
+                    // ignored. "Update" is a common name, so such a process is stopped only when it
+                    // runs from the installation folder; one whose file can't be read is left running.
+                    try { if (pn == "Update" && !p.MainModule.FileName.StartsWith(AppDomain.CurrentDomain.BaseDirectory, StringComparison.OrdinalIgnoreCase)) continue; }
+                    catch { continue; }
                     try { p.Kill(); p.WaitForExit(2500); } catch { }
                 }
             }
@@ -60,7 +63,8 @@ namespace NoctisXUninstaller
             // Trailing separators are trimmed so the quoted path does not end in a backslash,
             // which would escape the closing quote in the cmd argument.
             string installDir = baseDir.TrimEnd(new char[] { '\\', '/' });
-            // Any failure here skips the remaining steps but still reports success to the user.
+            // Any failure here skips the remaining steps; a failure to schedule the deletion still
+            // reports success to the user.
             try
             {
                 // Remove shortcuts
@@ -99,6 +103,13 @@ namespace NoctisXUninstaller
                     }
                 }
                 catch { }
+                // Inform user unless silent, before the deletion is scheduled: the folder can only
+                // be removed once this uninstaller has exited.
+                if (!silent)
+                {
+                    MessageBox.Show("NoctisX has been uninstalled.", "NoctisX Uninstaller",
+                        MessageBoxButtons.OK, MessageBoxIcon.Information);
+                }
                 // Schedule deletion of installation directory after slight delay using cmd
                 ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + installDir + "\"");
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
@@ -106,12 +117,6 @@ namespace NoctisXUninstaller
                 Process.Start(psi);
             }
             catch { }
-            // Inform user unless silent
-            if (!silent)
-            {
-                MessageBox.Show("NoctisX has been uninstalled.", "NoctisX Uninstaller",
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
         }
     }
 }

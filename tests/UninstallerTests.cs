@@ -10,7 +10,7 @@ public class UninstallerTests : IDisposable
     const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     readonly string temp = Path.Combine(Path.GetTempPath(), "uninstaller " + Guid.NewGuid());
     readonly string installDir, shortcut;
-    readonly Process noctisX;
+    readonly Process noctisX, ownUpdate, otherUpdate;
 
     public UninstallerTests()
     {
@@ -26,15 +26,24 @@ public class UninstallerTests : IDisposable
             key.SetValue("NoctisX", "NoctisX.exe");
             key.SetValue("Other", "Other.exe");
         }
-        string sleep = Path.Combine(temp, "NoctisX");
-        Process.Start("cp", "/bin/sleep \"" + sleep + "\"").WaitForExit();
-        noctisX = Process.Start(sleep, "60");
+        noctisX = Sleep(Path.Combine(temp, "NoctisX"));
+        ownUpdate = Sleep(Path.Combine(installDir, "Update"));
+        otherUpdate = Sleep(Path.Combine(temp, "Update"));
+    }
+
+    static Process Sleep(string path)
+    {
+        Process.Start("cp", "/bin/sleep \"" + path + "\"").WaitForExit();
+        return Process.Start(path, "60");
     }
 
     public void Dispose()
     {
-        if (!noctisX.HasExited) noctisX.Kill();
-        noctisX.WaitForExit();
+        foreach (Process p in new[] { noctisX, ownUpdate, otherUpdate })
+        {
+            if (!p.HasExited) p.Kill();
+            p.WaitForExit();
+        }
         Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKey, true))
         {
@@ -79,6 +88,10 @@ public class UninstallerTests : IDisposable
             Assert.Equal("Other.exe", key.GetValue("Other"));
         }
         Assert.Equal(removed, noctisX.HasExited);
+        Assert.Equal(removed, ownUpdate.HasExited);
+        Assert.False(otherUpdate.HasExited);
+        for (int i = 0; i < 50 && removed && Directory.Exists(installDir); i++) System.Threading.Thread.Sleep(200);
+        Assert.Equal(removed, !Directory.Exists(installDir));
     }
 
     [Fact]
@@ -86,8 +99,6 @@ public class UninstallerTests : IDisposable
     {
         Exited(Start("--SILENT"));
         AssertUninstalled(true);
-        for (int i = 0; i < 50 && Directory.Exists(installDir); i++) System.Threading.Thread.Sleep(200);
-        Assert.False(Directory.Exists(installDir));
     }
 
     [Fact]
@@ -95,6 +106,9 @@ public class UninstallerTests : IDisposable
     {
         Process uninstaller = Start("");
         Press("Uninstall NoctisX", "Return");
+        // The user is slow to close the last message: the folder must outlast the uninstaller.
+        Press("NoctisX Uninstaller", "sleep 3");
+        Assert.True(Directory.Exists(installDir));
         Press("NoctisX Uninstaller", "Return");
         Exited(uninstaller);
         AssertUninstalled(true);
