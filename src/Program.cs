@@ -44,6 +44,7 @@ namespace NoctisXUninstaller
                 }
             }
 
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             // Terminate NoctisX processes if running.
             string[] procNames = new string[] { "NoctisX", "Update" };
             foreach (string pn in procNames)
@@ -54,12 +55,14 @@ namespace NoctisXUninstaller
                     // before deletion starts; processes that already exited or are denied are
                     // ignored. "Update" is a common name, so such a process is stopped only when it
                     // runs from the installation folder; one whose file can't be read is left running.
-                    try { if (pn == "Update" && !p.MainModule.FileName.StartsWith(AppDomain.CurrentDomain.BaseDirectory, StringComparison.OrdinalIgnoreCase)) continue; }
-                    catch { continue; }
-                    try { p.Kill(); p.WaitForExit(2500); } catch { }
+                    try
+                    {
+                        if (pn == "Update" && !p.MainModule.FileName.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) continue;
+                        p.Kill(); p.WaitForExit(2500);
+                    }
+                    catch { }
                 }
             }
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             // Trailing separators are trimmed so the quoted path does not end in a backslash,
             // which would escape the closing quote in the cmd argument.
             string installDir = baseDir.TrimEnd(new char[] { '\\', '/' });
