@@ -65,7 +65,7 @@ namespace NoctisXUninstaller
             }
             // Trailing separators are trimmed so the quoted path does not end in a backslash,
             // which would escape the closing quote in the cmd argument.
-            string installDir = baseDir.TrimEnd(new char[] { '\\', '/' });
+            string installDir = baseDir.TrimEnd('\\', '/');
             // Any failure here skips the remaining steps; a failure to schedule the deletion still
             // reports success to the user.
             try
