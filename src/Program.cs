@@ -58,7 +58,8 @@ namespace NoctisXUninstaller
                     try
                     {
                         if (pn == "Update" && !p.MainModule.FileName.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) continue;
-                        p.Kill(); p.WaitForExit(2500);
+                        p.Kill();
+                        p.WaitForExit(2500);
                     }
                     catch { }
                 }
